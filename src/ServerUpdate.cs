@@ -99,6 +99,8 @@ public class ServerUpdate : MonoBehaviour
     public GameObject play;
     public GameObject download;
 
+    public string launcherDataURL = "https://launcher-host.example/IslandData/info/Launcher_Info.json";
+
     static string path;
     static ServerUpdate instance;
 
@@ -152,7 +154,7 @@ public class ServerUpdate : MonoBehaviour
 
     IEnumerator RequestLauncherData()
     {
-        UnityWebRequest www = UnityWebRequest.Get ("https://launcher-host.example/IslandData/info/Launcher_Info.json");
+        UnityWebRequest www = UnityWebRequest.Get (launcherDataURL);
         yield return www.SendWebRequest ();
 
         if(www.result != UnityWebRequest.Result.Success)
