@@ -130,7 +130,10 @@ public static class Scene
         {
             string line;
             while ((line = Console.ReadLine()) != null)
-                Click(line.Trim());
+            {
+                if (line.Trim() != "")
+                    Click(line.Trim());
+            }
             Engine.Post(() => ended = true);
         }) { IsBackground = true }.Start();
 
