@@ -2,6 +2,7 @@
 // takes clicks typed as object names and prints what the screen shows.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -28,8 +29,8 @@ public static class Scene
 
         Text(Add("Info", canvas));
         Text(Add("Version", canvas));
-        foreach (float scale in new[] { 1f, 1.5f, 2f })
-            Button("Scale_" + scale + "x", canvas, () => launcher.ChangeScale(scale), scale + "x").tag = "Scale_Button";
+        foreach (string scale in new[] { "1", "1.5", "2" })
+            Button("Scale_" + scale + "x", canvas, () => launcher.ChangeScale(float.Parse(scale, CultureInfo.InvariantCulture)), scale + "x").tag = "Scale_Button";
         Add("AllowAdminRights", canvas).AddComponent<Toggle>().onValueChanged.AddListener(isOn => launcher.ToggleAdminRights());
         foreach (string link in new[] { "Website", "Twitter", "Discord", "OpenSea" })
             Button("Link_" + link, canvas, null);

@@ -9,6 +9,7 @@ using TMPro;
 using System.IO;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 
 using Debug = UnityEngine.Debug;
 
@@ -140,7 +141,7 @@ public class ServerUpdate : MonoBehaviour
             GameObject.Find("Canvas").GetComponent<CanvasScaler>().scaleFactor = PlayerPrefs.GetFloat("TargetScale");
         }
             
-        GameObject.Find("Scale_" + PlayerPrefs.GetFloat("TargetScale") + "x").GetComponentInChildren<TMP_Text>().fontStyle = FontStyles.Bold;
+        GameObject.Find("Scale_" + PlayerPrefs.GetFloat("TargetScale").ToString(CultureInfo.InvariantCulture) + "x").GetComponentInChildren<TMP_Text>().fontStyle = FontStyles.Bold;
 
         if(PlayerPrefs.HasKey("AllowAdminRights"))
         {
@@ -181,7 +182,7 @@ public class ServerUpdate : MonoBehaviour
                 downloadURL = launcherInfo.urlWindows + apiKey;
 
             //Force/Suggest launcher Updates...
-            if (float.Parse(Application.version) < float.Parse(launcherInfo.latestLauncherVersion))
+            if (float.Parse(Application.version, CultureInfo.InvariantCulture) < float.Parse(launcherInfo.latestLauncherVersion, CultureInfo.InvariantCulture))
             {
                 if (launcherInfo.forceLauncherUpdate)       // If LauncherInfo.forceLauncherUpdate is true...
                 {
@@ -272,9 +273,9 @@ public class ServerUpdate : MonoBehaviour
 
     void CheckInstalledVersion()
     {
-        float latest = float.Parse(launcherInfo.latestMyIslandsVersion);
+        float latest = float.Parse(launcherInfo.latestMyIslandsVersion, CultureInfo.InvariantCulture);
 
-        if(float.Parse(System.IO.File.ReadAllText(path + "/version.data")) == latest)
+        if(float.Parse(System.IO.File.ReadAllText(path + "/version.data"), CultureInfo.InvariantCulture) == latest)
         {
             info.text = "Lastest Version Installed (v" + launcherInfo.latestMyIslandsVersion + ")";
             play.SetActive(true);
@@ -318,6 +319,14 @@ public class ServerUpdate : MonoBehaviour
 
     public static void DownloadComplete (object sender, System.ComponentModel.AsyncCompletedEventArgs e) 
     {
+        ((System.Net.WebClient)sender).Dispose();
+        if (e.Error != null)
+        {
+            GameObject.Find("Info").GetComponent<TMP_Text>().text = "Network Error...";
+            instance.ShowLatestVersion();
+            return;
+        }
+
         GameObject.Find("Info").GetComponent<TMP_Text>().text = "Extracting...";
 
         foreach (FileInfo file in new DirectoryInfo(path + "/").GetFiles())
@@ -432,7 +441,7 @@ public class ServerUpdate : MonoBehaviour
         process.StandardInput.WriteLine("exit");
         process.StandardInput.Flush();
 
-        process.StandardOutput.ReadLine();
+        process.StandardOutput.ReadToEnd();
 
         process.WaitForExit();
         File.Delete (path + "/temp_download.zip");
@@ -496,7 +505,7 @@ public class ServerUpdate : MonoBehaviour
         GameObject[] allScaleButtons = GameObject.FindGameObjectsWithTag("Scale_Button");   //Change ALL BUTTONS to normal font weight, then change the selected one to bold...
         for (int i = 0; i < allScaleButtons.Length; i++)
         {
-            if(allScaleButtons[i].name != "Scale_" + scale + "x")
+            if(allScaleButtons[i].name != "Scale_" + scale.ToString(CultureInfo.InvariantCulture) + "x")
                 allScaleButtons[i].GetComponentInChildren<TMP_Text>().fontStyle = FontStyles.Normal;
             else
                 allScaleButtons[i].GetComponentInChildren<TMP_Text>().fontStyle = FontStyles.Bold;

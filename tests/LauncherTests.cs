@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
@@ -17,6 +18,7 @@ public class LauncherTests : IDisposable
     public LauncherTests()
     {
         Console.SetOut(output);
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // decimal comma
         Directory.CreateDirectory(dir + "/build");
         File.WriteAllText(dir + "/build/version.data", "1.1");
         File.WriteAllText(dir + "/build/MyIslands.exe", "");
@@ -119,8 +121,8 @@ public class LauncherTests : IDisposable
     [Fact]
     public void OlderLauncherIsShownTheUpdateThatOpensTheLaunchersPage()
     {
-        Start("{launcherInfo: {latestLauncherVersion: '2.0'}}");
-        Assert.Equal("to download v2.0", Screen("End"));
+        Start("{launcherInfo: {latestLauncherVersion: '2'}}");
+        Assert.Equal("to download v2", Screen("End"));
 
         Click("UpdateLauncher");
         Assert.Contains("Opening URL: https://launcher-host.example/myislands/", output.ToString());
@@ -144,6 +146,11 @@ public class LauncherTests : IDisposable
         Directory.CreateDirectory(dir + "/contents/savedata");
         Directory.CreateDirectory(dir + "/contents/old");
         File.WriteAllText(dir + "/contents/old.txt", "");
+        Start("{launcherInfo: {urlWindows: 'file:///none'}}");
+        Click("Download");
+        Until(() => Screen("Download") != null);
+        Assert.Equal("Network Error...", Screen("Info"));
+        Assert.Contains("old.txt", Contents());
         Start();
         Click("Download");
         Until(() => Screen("Play") != null);
@@ -154,10 +161,13 @@ public class LauncherTests : IDisposable
     [Fact]
     public void DownloadOnOSXExtractsThroughUnzip()
     {
+        using (ZipArchive zip = ZipFile.Open(dir + "/mac.zip", ZipArchiveMode.Update))
+            for (int i = 0; i < 5000; i++)
+                zip.CreateEntry("data/" + i);
         Start(platform: RuntimePlatform.OSXPlayer);
         Click("Download");
         Until(() => Screen("Play") != null);
-        Assert.Equal(new[] { "MyIslands.exe", "version.data" }, Contents());
+        Assert.Equal(new[] { "data", "MyIslands.exe", "version.data" }, Contents());
     }
 
     [Fact]
@@ -208,15 +218,15 @@ public class LauncherTests : IDisposable
     public void ScaleIsEasedToTheChosenButtonAndRestoredAtTheNextStart()
     {
         Start();
-        Click("Scale_2x");
-        Assert.Equal("2x (bold)", Screen("Scale_2x"));
+        Click("Scale_1.5x");
+        Assert.Equal("1.5x (bold)", Screen("Scale_1.5x"));
         Assert.Equal("1x", Screen("Scale_1x"));
-        Until(() => Screen("Canvas scale") == "2");
-        Assert.Equal("2", Screen("Canvas scale"));
+        Until(() => Screen("Canvas scale") == "1,5");
+        Assert.Equal("1,5", Screen("Canvas scale"));
 
         Start();
-        Assert.Equal("2", Screen("Canvas scale"));
-        Assert.Equal("2x (bold)", Screen("Scale_2x"));
+        Assert.Equal("1,5", Screen("Canvas scale"));
+        Assert.Equal("1.5x (bold)", Screen("Scale_1.5x"));
     }
 
     [Fact]
