@@ -464,7 +464,7 @@ public class ServerUpdate : MonoBehaviour
 
         if(GameObject.Find("Canvas").GetComponent<CanvasScaler>().scaleFactor != targetScale)
         {
-            GameObject.Find("Canvas").GetComponent<CanvasScaler>().scaleFactor = Mathf.Lerp(startScale, targetScale, (progress += Time.deltaTime * 5));;
+            GameObject.Find("Canvas").GetComponent<CanvasScaler>().scaleFactor = Mathf.Lerp(startScale, targetScale, (progress += Time.deltaTime * 5));
         }
     }
 
